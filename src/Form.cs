@@ -32,7 +32,7 @@ namespace LauncherApp
             string directory = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/dradanex/launcher/LauncherApp");
             Directory.CreateDirectory(directory);
 
-            string configUrl = "https://guard.vendor.example/guard-websrv/web?command=launcher-update&environment-cd=windows&environment-bit=" + (Environment.Is64BitOperatingSystem ? 64 : 32);
+            string configUrl = (Environment.GetEnvironmentVariable("LAUNCHER_UPDATE_URL") ?? "https://guard.vendor.example/guard-websrv/web") + "?command=launcher-update&environment-cd=windows&environment-bit=" + (Environment.Is64BitOperatingSystem ? 64 : 32);
             WebClient webClient = new WebClient();
             webClient.Credentials = new NetworkCredential("abc", "PASSWORD_PLACEHOLDER");
             try 
