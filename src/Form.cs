@@ -203,7 +203,7 @@ namespace LauncherApp
                         {
                             try
                             {
-                                this.Invoke(new Action(() => { progressBar.Value = 0; }));
+                                this.Invoke(new Action(() => { progressBar.Value = 0; if (evt.Error != null) { abort = true; this.Dispose(); } }));
                             }
                             catch (Exception e)
                             {
@@ -211,9 +211,11 @@ namespace LauncherApp
                             }
                             lock (mutex) Monitor.Pulse(mutex);
                         };
-                        webClient.DownloadFileAsync(new Uri(runtimeUrl), tempPath);
-
-                        lock (mutex) Monitor.Wait(mutex);
+                        lock (mutex)
+                        {
+                            webClient.DownloadFileAsync(new Uri(runtimeUrl), tempPath);
+                            Monitor.Wait(mutex);
+                        }
                         if (abort)
                         {
                             return;
@@ -224,8 +226,10 @@ namespace LauncherApp
                     string runtimePath = directory + "/runtime/" + runtimeCode + "/" + runtimeBit + "/" + runtimeVersionNo + "/" + runtimeVersionBuild;
                     while (!Directory.Exists(runtimePath))
                     {
-                        Directory.CreateDirectory(runtimePath);
-                        ZipFile.ExtractToDirectory(downloadEnvPath, runtimePath);
+                        string extractPath = directory + "/temp/" + Guid.NewGuid().ToString();
+                        ZipFile.ExtractToDirectory(downloadEnvPath, extractPath);
+                        Directory.CreateDirectory(Path.GetDirectoryName(runtimePath));
+                        Directory.Move(extractPath, runtimePath);
                     }
 
                     string launcherPath = directory + "/version/" + launcherVersionHash + ".jar";
@@ -254,7 +258,7 @@ namespace LauncherApp
                         {
                             try
                             {
-                                this.Invoke(new Action(() => { progressBar.Value = 0; }));
+                                this.Invoke(new Action(() => { progressBar.Value = 0; if (evt.Error != null) { abort = true; this.Dispose(); } }));
                             }
                             catch (Exception e)
                             {
@@ -262,9 +266,11 @@ namespace LauncherApp
                             }
                             lock (mutex) Monitor.Pulse(mutex);
                         };
-                        webClient.DownloadFileAsync(new Uri(launcherUrl), tempPath);
-
-                        lock (mutex) Monitor.Wait(mutex);
+                        lock (mutex)
+                        {
+                            webClient.DownloadFileAsync(new Uri(launcherUrl), tempPath);
+                            Monitor.Wait(mutex);
+                        }
                         if (abort)
                         {
                             return;

@@ -19,8 +19,8 @@ namespace LauncherApp.Tests
         private readonly string home = Path.Combine(Path.GetTempPath(), "launcher home " + Guid.NewGuid());
         private readonly string jar;
         private readonly List<string> requests = new List<string>();
+        private readonly string serverUrl = "http://127.0.0.1:" + FreePort() + "/";
         private Process server;
-        private string serverUrl;
 
         public LauncherTests()
         {
@@ -52,7 +52,6 @@ namespace LauncherApp.Tests
 
         private void StartServer(string runtimeUrl = "")
         {
-            serverUrl = "http://127.0.0.1:" + FreePort() + "/";
             server = Process.Start(new ProcessStartInfo("mono", Beside("UpdateServer.exe") + " " + serverUrl + " \"" + jar + "\" jre 17 21 " + runtimeUrl)
             {
                 UseShellExecute = false,
@@ -73,7 +72,7 @@ namespace LauncherApp.Tests
         }
 
         // Starts LauncherApp.exe and returns what it printed, the Java stand-in's line among it.
-        private string Run(string updateUrl)
+        private string Run(string updateUrl, int exitCode = 0)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", Beside("LauncherApp.exe"))
             {
@@ -89,7 +88,7 @@ namespace LauncherApp.Tests
                     app.Kill();
                 }
                 string output = app.StandardOutput.ReadToEnd();
-                Assert.Equal(0, app.ExitCode);
+                Assert.Equal(exitCode, app.ExitCode);
                 return output;
             }
         }
@@ -151,6 +150,23 @@ namespace LauncherApp.Tests
             string saved = File.ReadAllText(Found("config.json").Single());
             Assert.Equal("", Run(serverUrl + "launcher.jar?ignored="));
             Assert.Equal(saved, File.ReadAllText(Found("config.json").Single()));
+        }
+
+        [Fact]
+        public void FailedRuntimeDownloadInstallsAndStartsNothing()
+        {
+            StartServer(serverUrl + "missing.zip");
+            Assert.Equal("", Run(serverUrl + "web"));
+            Assert.Empty(Found("*.zip"));
+        }
+
+        [Fact]
+        public void RuntimeThatCannotBeUnpackedLeavesNoRuntimeFolder()
+        {
+            // the jar is served as the runtime zip; unpacking it throws and ends the program
+            StartServer(serverUrl + "launcher.jar");
+            Run(serverUrl + "web", 1);
+            Assert.Empty(Directory.GetDirectories(home, "runtime", SearchOption.AllDirectories));
         }
 
         [Fact]
