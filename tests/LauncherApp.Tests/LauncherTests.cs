@@ -141,7 +141,7 @@ namespace LauncherApp.Tests
         public void NoUsableAnswerStartsNothing()
         {
             // no server and nothing saved
-            Assert.Equal("", Run("http://127.0.0.1:" + FreePort() + "/web"));
+            Assert.Equal("", Run(serverUrl + "web"));
             Assert.Empty(Found("config.json"));
 
             // an answer that is not JSON: the jar, asked for under a query that hides the command
