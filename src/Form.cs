@@ -123,7 +123,7 @@ namespace LauncherApp
                         int runtimeVersionBuild = config["runtime.version.build"];
                         string runtimeUrl = config["runtime.version.url"];
                         string launcherUrl = config["launcher.version.url"];
-                        string runtimeVersionHash = config["launcher.version.hash"];
+                        string launcherVersionHash = config["launcher.version.hash"];
 
                         string envFile = directory + "/environment/" + envCode + "/" + runtimeCode + "-" + runtimeBit + "-" + runtimeVersionNo + "-" + runtimeVersionBuild + ".zip";
                         if (File.Exists(envFile))
@@ -131,7 +131,7 @@ namespace LauncherApp
                             string runtimePath = directory + "/runtime/" + runtimeCode + "/" + runtimeBit + "/" + runtimeVersionNo + "/" + runtimeVersionBuild;
                             if (Directory.Exists(runtimePath))
                             {
-                                string launcherFile = directory + "/version/" + runtimeVersionHash + ".jar";
+                                string launcherFile = directory + "/version/" + launcherVersionHash + ".jar";
                                 if (File.Exists(launcherFile))
                                 {
                                     string workingDir = directory + "/home";
